@@ -1,0 +1,19 @@
+using System.Globalization;
+using Newtonsoft.Json.Converters;
+
+namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
+{
+    /// <summary>
+    /// Writes and reads dates in one fixed format, whatever the machine's culture.
+    /// </summary>
+    public class TouchpointAnalyticsClientDateTimeConverter : IsoDateTimeConverter
+    {
+        public const string Format = "yyyy-MM-dd HH:mm:ss";
+
+        public TouchpointAnalyticsClientDateTimeConverter()
+        {
+            DateTimeFormat = Format;
+            Culture = CultureInfo.InvariantCulture;
+        }
+    }
+}
