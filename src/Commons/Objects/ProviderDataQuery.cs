@@ -52,6 +52,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Objects
             return Convert.ToBoolean(Read(column), CultureInfo.InvariantCulture);
         }
 
+        public DateTime ReadDateTime(string column)
+        {
+            return Convert.ToDateTime(Read(column), CultureInfo.InvariantCulture);
+        }
+
         public string ReadString(string column)
         {
             return Convert.ToString(Read(column), CultureInfo.InvariantCulture);
