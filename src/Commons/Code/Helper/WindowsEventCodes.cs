@@ -6,6 +6,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
     public enum WindowsEventCodes
     {
         OoHDetails = 1000,
+        WindowsProcessesProvider_General = 7240,
         WPMonitorProvider_General = 7430,
         WPMonitorProvider_ErrorGettingProcess = 7431
     }
