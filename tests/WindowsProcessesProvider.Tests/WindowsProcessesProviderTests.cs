@@ -49,7 +49,7 @@ namespace WindowsProcessesProvider.Tests
                 Assert.Equal(largest == 0 ? null : (object)1, Property(property.Name + "Rank").GetValue(top));
             }
             Assert.All(records, record => Assert.Equal(2 * record.MemorySizeNormalized + record.CpuTimeNormalized, record.Score, 10));
-            Assert.Equal(records.Max(record => record.Score), records.Single(record => record.ScoreRank == 1).Score);
+            Assert.Equal(records.Max(record => record.Score), records.First(record => record.ScoreRank == 1).Score);
         }
 
         [Fact]

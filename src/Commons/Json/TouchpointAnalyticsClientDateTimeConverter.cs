@@ -8,11 +8,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Json
     /// </summary>
     public class TouchpointAnalyticsClientDateTimeConverter : IsoDateTimeConverter
     {
-        public const string Format = "yyyy-MM-dd HH:mm:ss";
-
         public TouchpointAnalyticsClientDateTimeConverter()
         {
-            DateTimeFormat = Format;
+            DateTimeFormat = "yyyy-MM-dd HH:mm:ss";
             Culture = CultureInfo.InvariantCulture;
         }
     }

@@ -5,7 +5,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
     public static class EventLogUtils
     {
         /// <summary>Source of the client's entries in the event log.</summary>
-        public const string Source = "TouchpointAnalyticsClient";
+        private const string Source = "TouchpointAnalyticsClient";
 
         /// <summary>
         /// Writes an entry to the event log, with the code as its event id.

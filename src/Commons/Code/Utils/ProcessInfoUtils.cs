@@ -8,7 +8,7 @@ namespace TouchpointAnalyticsClientCommons.Code.TouchpointAnalyticsClient.Common
     public static class ProcessInfoUtils
     {
         /// <summary>File the resource-usage snapshot is written to.</summary>
-        public const string ProcmonResultFileName = "ProcmonResult.json";
+        private const string ProcmonResultFileName = "ProcmonResult.json";
 
         /// <summary>
         /// Reads the resource-usage snapshot in the folder, or returns null when it is missing or
