@@ -80,14 +80,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
             foreach (PropertyInfo property in scoredProperties)
             {
                 // The largest value normalizes to 1. When every value is 0, 0 / 0 gives NaN.
+                Func<WindowsProcessesDataClass, double> value = process => (double)property.GetValue(process);
                 PropertyInfo normalizedProperty = typeof(WindowsProcessesDataClass).GetProperty(property.Name + "Normalized");
-                double largest = processes.Max(process => (double)property.GetValue(process));
+                double largest = processes.Max(value);
                 foreach (WindowsProcessesDataClass process in processes)
                 {
-                    normalizedProperty.SetValue(process, (double)property.GetValue(process) / largest);
+                    normalizedProperty.SetValue(process, value(process) / largest);
                 }
                 WindowsProcessesCommon.RankProcessesByFunction(processes, property,
-                    typeof(WindowsProcessesDataClass).GetProperty(property.Name + "Rank"), process => (double)property.GetValue(process));
+                    typeof(WindowsProcessesDataClass).GetProperty(property.Name + "Rank"), value);
             }
 
             List<ScoreFormulaMember> formulaMembers = WindowsProcessesCommon.ParseFormula<WindowsProcessesDataClass>(Formula, scoredProperties);
