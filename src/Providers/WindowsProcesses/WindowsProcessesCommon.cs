@@ -27,6 +27,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool GetProcessIoCounters(IntPtr hProcess, out IO_COUNTERS lpIoCounters);
 
+        [DllImport("kernel32.dll")]
+        static extern void SetLastError(uint dwErrCode);
+
         private static readonly ILog LOG = LogManager.GetLogger(typeof(WindowsProcessesCommon));
 
         private static String[] BlackListServcies = { TouchpointAnalyticsClientConstants.ExeName.ToLower(), TouchpointAnalyticsClientConstants.ServiceExeName.ToLower()};
@@ -218,7 +221,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
                         {
                             IO_COUNTERS _IO_COUNTERS;
                             // Because the import sets SetLastError, the last error is checked even
-                            // after a true return. Any non-zero value zeroes the counters.
+                            // after a true return. A true return leaves an earlier error in place, so
+                            // it is cleared first; any non-zero value after the call zeroes the counters.
+                            SetLastError(0);
                             if (GetProcessIoCounters(thisProcess.Handle, out _IO_COUNTERS))
                             {
                                 int error = Marshal.GetLastWin32Error();
@@ -266,6 +271,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
                     {
                         LOG.InfoFormat("Error retrieving process id = {0}: {1}", processId, e);
                         EventLogUtils.WriteEntryInEvents($"Error retrieving process: {e.Message}", EventLogEntryType.Information, WindowsEventCodes.OoHDetails);
+                    }
+                    finally
+                    {
+                        thisProcess.Dispose();
                     }
                 }
             }
@@ -324,14 +333,17 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
             {
                 try
                 {
-                    PerformanceCounter pcCpuUsage = (PerformanceCounter)dict["PerformanceCounter"];
-                    // The counter's percentage is summed over all logical processors, so it is
-                    // divided to give a share of the whole machine. For example, 200 on a 4-core
-                    // machine becomes 50.
-                    dict["CpuUsage"] = pcCpuUsage.NextValue() / Environment.ProcessorCount;
-                    // This drops the counter reference so that only plain values go into the
-                    // returned query.
-                    dict["PerformanceCounter"] = null;
+                    // The using block releases the counter, also when the second sample fails.
+                    using (PerformanceCounter pcCpuUsage = (PerformanceCounter)dict["PerformanceCounter"])
+                    {
+                        // The counter's percentage is summed over all logical processors, so it is
+                        // divided to give a share of the whole machine. For example, 200 on a 4-core
+                        // machine becomes 50.
+                        dict["CpuUsage"] = pcCpuUsage.NextValue() / Environment.ProcessorCount;
+                        // This drops the counter reference so that only plain values go into the
+                        // returned query.
+                        dict["PerformanceCounter"] = null;
+                    }
                 }
                 catch (Exception ex)
                 {
