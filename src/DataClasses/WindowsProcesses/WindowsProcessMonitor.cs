@@ -75,7 +75,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.WindowsProcesses
                     try
                     {
                         string productName = query.ReadString("ProductName");
-                        string imageName = query.ReadString("ProcessName");
+                        string processName = query.ReadString("ProcessName");
                         // A row with HasWindow true is grouped as "AppProcess"; every other row is
                         // grouped as "BackgroundProcess".
                         string processType = (query.ReadBool("HasWindow")) ? "AppProcess" : "BackgroundProcess";
@@ -90,8 +90,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.WindowsProcesses
                         // from the ImageName column. A row without a process name groups on
                         // product and type alone. Example: product "P", type "AppProcess" and
                         // process "a.exe" give the key "PAppProcessa.exe".
-                        if (!String.IsNullOrEmpty(imageName))
-                            key += imageName;
+                        if (!String.IsNullOrEmpty(processName))
+                            key += processName;
 
                         WindowsProcessMonitorDataClass dataClass;
 
@@ -197,7 +197,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.WindowsProcesses
             
         }
 
-        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassColector)
+        public override void CollectNewDataClasses(ProviderStateFile providerStateFile, IDataClassCollector dataClassCollector)
         {
         }
     }
