@@ -32,7 +32,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
 
         private static readonly ILog LOG = LogManager.GetLogger(typeof(WindowsProcessesCommon));
 
-        private static String[] BlackListServcies = { TouchpointAnalyticsClientConstants.ExeName.ToLower(), TouchpointAnalyticsClientConstants.ServiceExeName.ToLower()};
+        private static String[] BlackListServices = { TouchpointAnalyticsClientConstants.ExeName.ToLower(), TouchpointAnalyticsClientConstants.ServiceExeName.ToLower()};
 
         public const String NT_AUTHORITY = "NT AUTHORITY";
         public const string NOT_RESPONDING = "Not Responding";
@@ -154,7 +154,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
                                     // The agent's own executables are left out of the result
                                     // entirely. This continue leaves the outer loop before the
                                     // dictionary is added.
-                                    if (BlackListServcies.Where(item => item.ToLower().Equals(processName.ToLower())).Count() > 0)
+                                    if (BlackListServices.Where(item => item.ToLower().Equals(processName.ToLower())).Count() > 0)
                                     {
                                         continue;
                                     }
@@ -219,20 +219,20 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
 
                         try
                         {
-                            IO_COUNTERS _IO_COUNTERS;
+                            IO_COUNTERS ioCounters;
                             // Because the import sets SetLastError, the last error is checked even
                             // after a true return. A true return leaves an earlier error in place, so
                             // it is cleared first; any non-zero value after the call zeroes the counters.
                             SetLastError(0);
-                            if (GetProcessIoCounters(thisProcess.Handle, out _IO_COUNTERS))
+                            if (GetProcessIoCounters(thisProcess.Handle, out ioCounters))
                             {
                                 int error = Marshal.GetLastWin32Error();
                                 if (error == 0)
                                 {
-                                    dict["IOReads"] = (double)_IO_COUNTERS.ReadOperationCount;
-                                    dict["IOReadsBytes"] = (double)_IO_COUNTERS.ReadTransferCount;
-                                    dict["IOWrites"] = (double)_IO_COUNTERS.WriteOperationCount;
-                                    dict["IOWritesBytes"] = (double)_IO_COUNTERS.WriteTransferCount;
+                                    dict["IOReads"] = (double)ioCounters.ReadOperationCount;
+                                    dict["IOReadsBytes"] = (double)ioCounters.ReadTransferCount;
+                                    dict["IOWrites"] = (double)ioCounters.WriteOperationCount;
+                                    dict["IOWritesBytes"] = (double)ioCounters.WriteTransferCount;
                                 }
                                 else
                                 {
@@ -403,14 +403,14 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsProcesses
         }
 
         //   Help function to control the black list processes
-        private static bool GetIsBlackListPocess(String processName)
+        private static bool GetIsBlackListProcess(String processName)
         {
             bool bGetIsBlackList = false;
 
             try
             {
                 // A null name throws inside the try and is treated as not blacklisted.
-                bGetIsBlackList = BlackListServcies.Contains(processName.ToLower());
+                bGetIsBlackList = BlackListServices.Contains(processName.ToLower());
             }
             catch (Exception)
             {
