@@ -78,7 +78,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.DataClasses.WindowsProcesses
                         string processName = query.ReadString("ProcessName");
                         // A row with HasWindow true is grouped as "AppProcess"; every other row is
                         // grouped as "BackgroundProcess".
-                        string processType = (query.ReadBool("HasWindow")) ? "AppProcess" : "BackgroundProcess";
+                        string processType = (query.ReadBool("HasWindow")) ? WindowsProcessesCommon.APP_PROCESS : WindowsProcessesCommon.BACKGROUND_PROCESS;
 
                         // Rows with a null or empty product name are dropped and never reach the
                         // aggregation.
